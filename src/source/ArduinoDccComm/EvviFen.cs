@@ -117,7 +117,7 @@ namespace EvviFen
                 err++;
             }
 
-            for (i = 0; i < inSize; i++)
+            for (i = 0; i < (inSize - 1); i++)
             {
                 if (RawData[i] != inRawDatas[i])
                 {
@@ -470,6 +470,7 @@ namespace EvviFen
                     item.Address = items[inIndex].Address;
                     item.Direction = items[inIndex].Direction;
                     item.Speed = items[inIndex].Speed;
+                    item.Function = items[inIndex].Function;
                     item.Time = Environment.TickCount;
                     item.AddressType = items[inIndex].AddressType;
                     item.MaxSpeed = items[inIndex].MaxSpeed;

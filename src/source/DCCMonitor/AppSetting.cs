@@ -22,6 +22,26 @@ namespace DCCMonitor
             serializer.Serialize(fs, this);
             fs.Close();
         }
+        public static AppSetting LoadFromFile(String inFileName)
+        {
+            AppSetting tmpSetting;
+
+            // No file yet: the first start
+            if (!System.IO.File.Exists(inFileName))
+            {
+                tmpSetting = new AppSetting();
+                tmpSetting.Initialize();
+                return tmpSetting;
+            }
+
+            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(AppSetting));
+
+            System.IO.FileStream fs = new System.IO.FileStream(inFileName, System.IO.FileMode.Open);
+            tmpSetting = (AppSetting)serializer.Deserialize(fs);
+            fs.Close();
+
+            return tmpSetting;
+        }
 
     }
 }
