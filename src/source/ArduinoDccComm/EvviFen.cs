@@ -117,7 +117,7 @@ namespace EvviFen
                 err++;
             }
 
-            for (i = 0; i < (inSize - 1); i++)
+            for (i = 0; (err == 0) && (i < (inSize - 1)); i++)
             {
                 if (RawData[i] != inRawDatas[i])
                 {
@@ -156,7 +156,7 @@ namespace EvviFen
         }
         public void Decode()
         {
-            if ((Size == 2) || (Size == 3) || (Size == 4) || (Size == 5))
+            if ((Size == 2) || (Size == 3) || (Size == 4) || (Size == 5) || (Size == 6))
             {
                 this.DecodeAddress();
             }
@@ -234,34 +234,34 @@ namespace EvviFen
                 // Speed - Reverse direction
                 case 2:
                     Direction = 2;
-                    Speed = (0x1F & RawData[inIndex]);
+                    Speed = Math.Max(0, ((RawData[inIndex] & 0x0F) << 1) + ((RawData[inIndex] >> 4) & 0x01) - 3);
                     MaxSpeed = 28;
                     break;
 
                 // Speed - Forward direction
                 case 3:
                     Direction = 1;
-                    Speed = (0x1F & RawData[inIndex]);
+                    Speed = Math.Max(0, ((RawData[inIndex] & 0x0F) << 1) + ((RawData[inIndex] >> 4) & 0x01) - 3);
                     MaxSpeed = 28;
                     break;
 
-                // Functions - F0-F5
+                // Functions - F0-F4
                 case 4:
-                    Function = Function & 0xFFFFFFFFF0;
+                    Function = Function & 0xFFFFFFFFE0;
                     Function = Function
                         + Convert.ToUInt64((RawData[inIndex] & 0x0F) << 1)
                         + Convert.ToUInt64((RawData[inIndex] >> 4) & 0x1);
                     break;
 
-                // Functions - F6-F12
+                // Functions - F5-F12
                 case 5:
                     if ((RawData[inIndex]&0x10)>0)
                     {
-                        Function = (Function & 0xFFFFFFFE1F) + (Convert.ToUInt64(RawData[inIndex] & 0x0F) << 6);
+                        Function = (Function & 0xFFFFFFFE1F) + (Convert.ToUInt64(RawData[inIndex] & 0x0F) << 5);
                     }
                     else
                     {
-                        Function = (Function & 0xFFFFFFE1FF) + (Convert.ToUInt64(RawData[inIndex] & 0x0F) << 10);
+                        Function = (Function & 0xFFFFFFE1FF) + (Convert.ToUInt64(RawData[inIndex] & 0x0F) << 9);
                     }
                     break;
 
@@ -270,13 +270,13 @@ namespace EvviFen
                     UInt64 AddPart = Convert.ToUInt64(RawData[inIndex+1] & 0xFF);
                     switch(RawData[inIndex]&0x1F){
                         case 0x1E:
-                            Function = (Function & 0xFFFFE01FFF) + (AddPart << 14);
+                            Function = (Function & 0xFFFFE01FFF) + (AddPart << 13);
                             break;
                         case 0x1F:
                             Function = (Function & 0xFFE01FFFFF) + (AddPart << 21);
                             break;
                         case 0x18:
-                            Function = (Function & 0xE01FFFFFFF) + (AddPart << 30);
+                            Function = (Function & 0xE01FFFFFFF) + (AddPart << 29);
                             break;
                         default:
                             break;
@@ -315,16 +315,16 @@ namespace EvviFen
 
                 // Functions 0-5
                 case 4: tmpstr = "FNC(0-5): " + Convert.ToString((Int64)(Function & 0x03F), 2); break;
-                // Functions 6-12
-                case 5: tmpstr = "FNC(6-12): " + Convert.ToString((Int64)(Function >> 7) & 0xEF, 2); break;
+                // Functions 5-12
+                case 5: tmpstr = "FNC(5-12): " + Convert.ToString((Int64)(Function >> 5) & 0xFF, 2); break;
 
                 // Functions 13-68
                 case 6:
                     switch (DataCommand)
                     {
-                        case 0x1E: tmpstr = "FNC(13-20): " + Convert.ToString((Int64)(Function >> 14) & 0xFF, 2); break;
-                        case 0x1F: tmpstr = "FNC(21-28): " + Convert.ToString((Int64)(Function >> 22) & 0xFF, 2); break;
-                        case 0x18: tmpstr = "FNC(29-36): " + Convert.ToString((Int64)(Function >> 30) & 0xFF, 2); break;
+                        case 0x1E: tmpstr = "FNC(13-20): " + Convert.ToString((Int64)(Function >> 13) & 0xFF, 2); break;
+                        case 0x1F: tmpstr = "FNC(21-28): " + Convert.ToString((Int64)(Function >> 21) & 0xFF, 2); break;
+                        case 0x18: tmpstr = "FNC(29-36): " + Convert.ToString((Int64)(Function >> 29) & 0xFF, 2); break;
                         default: tmpstr = "UNKNOWN COMMAND"; break;
                     }
                     break;
@@ -453,13 +453,24 @@ namespace EvviFen
                 {
                     if (LocItems[i].Address == items[inIndex].Address)
                     {
-                        // Update
-                        LocItems[i].Direction = items[inIndex].Direction;
-                        LocItems[i].Speed = items[inIndex].Speed;
-                        LocItems[i].Function = items[inIndex].Function;
+                        // Update: a speed packet sets direction and speed, a function packet its group of functions
+                        if (items[inIndex].MaxSpeed > 0)
+                        {
+                            LocItems[i].Direction = items[inIndex].Direction;
+                            LocItems[i].Speed = items[inIndex].Speed;
+                            LocItems[i].MaxSpeed = items[inIndex].MaxSpeed;
+                        }
+                        else if ((items[inIndex].DataType >= 4) && (items[inIndex].DataType <= 6))
+                        {
+                            // Decode the group again over the loco's functions (the command follows the address bytes)
+                            UInt64 tmpFunction = items[inIndex].Function;
+                            items[inIndex].Function = LocItems[i].Function;
+                            items[inIndex].DecodeCommand(items[inIndex].AddressType);
+                            LocItems[i].Function = items[inIndex].Function;
+                            items[inIndex].Function = tmpFunction;
+                        }
                         LocItems[i].Time = Environment.TickCount;
                         LocItems[i].AddressType = items[inIndex].AddressType;
-                        LocItems[i].MaxSpeed = items[inIndex].MaxSpeed;
                         bNewItem = false;
                         break;
                     }
@@ -520,6 +531,8 @@ namespace EvviFen
                 DCCitem tmpItem = new DCCitem();
                 tmpItem.No = countPacket;
                 tmpItem.Time = Environment.TickCount;
+                // Room for every byte of the line
+                tmpItem.RawData = new byte[Math.Max(tmpItem.RawData.Length, bytes.Length)];
 
                 foreach (string item in bytes)
                 {

@@ -24,7 +24,7 @@ namespace DCCMonitor.Tests
                 Assert.Equal("Idle packet", tmpPackets.Items[0].SubItems[3].Text);
                 Assert.Equal("00000011 01110100 01110111 ", tmpPackets.Items[2].SubItems[2].Text);
                 ListViewItem tmpLoc = FindList(tmpForm, "LocList").Items[0];
-                Assert.Equal(new[] { "3", "Short", "FWD", "20/28" },
+                Assert.Equal(new[] { "3", "Short", "FWD", "6/28" },
                     new[] { tmpLoc.SubItems[0].Text, tmpLoc.SubItems[1].Text, tmpLoc.SubItems[2].Text, tmpLoc.SubItems[3].Text });
                 Assert.Equal("1", FindList(tmpForm, "AccList").Items[0].Text);
                 Assert.Equal("Total: 120", tmpForm.Controls.Find("TotalLabel", true)[0].Text);

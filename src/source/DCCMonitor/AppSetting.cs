@@ -19,8 +19,14 @@ namespace DCCMonitor
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(AppSetting));
 
             System.IO.FileStream fs = new System.IO.FileStream(inFileName, System.IO.FileMode.Create);
-            serializer.Serialize(fs, this);
-            fs.Close();
+            try
+            {
+                serializer.Serialize(fs, this);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
         public static AppSetting LoadFromFile(String inFileName)
         {
@@ -37,8 +43,14 @@ namespace DCCMonitor
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(AppSetting));
 
             System.IO.FileStream fs = new System.IO.FileStream(inFileName, System.IO.FileMode.Open);
-            tmpSetting = (AppSetting)serializer.Deserialize(fs);
-            fs.Close();
+            try
+            {
+                tmpSetting = (AppSetting)serializer.Deserialize(fs);
+            }
+            finally
+            {
+                fs.Close();
+            }
 
             return tmpSetting;
         }
