@@ -37,25 +37,25 @@ namespace EvviFen
         }
         public string GetCurrentFreshness()
         {
-            int DecByte;
+            int ElapsedSeconds;
             string tmp;
 
-            DecByte = (Environment.TickCount - Time) / 1000;
-            if (DecByte < 5)
+            ElapsedSeconds = (Environment.TickCount - Time) / 1000;
+            if (ElapsedSeconds < 5)
             {
                 tmp = "Now";
             }
-            else if (DecByte < 60)
+            else if (ElapsedSeconds < 60)
             {
-                tmp = DecByte.ToString() + " sec";
+                tmp = ElapsedSeconds.ToString() + " sec";
             }
-            else if (DecByte < 60 * 60)
+            else if (ElapsedSeconds < 60 * 60)
             {
-                tmp = (DecByte / 60).ToString() + " min";
+                tmp = (ElapsedSeconds / 60).ToString() + " min";
             }
             else
             {
-                tmp = (DecByte / (60 * 60)).ToString() + " hour";
+                tmp = (ElapsedSeconds / (60 * 60)).ToString() + " hour";
             }
 
             return tmp;
@@ -372,25 +372,25 @@ namespace EvviFen
         }
         public string GetCurrentFreshness()
         {
-            int DecByte;
+            int ElapsedSeconds;
             string tmp;
 
-            DecByte = (Environment.TickCount - Time) / 1000;
-            if (DecByte < 5)
+            ElapsedSeconds = (Environment.TickCount - Time) / 1000;
+            if (ElapsedSeconds < 5)
             {
                 tmp = "Now";
             }
-            else if (DecByte < 60)
+            else if (ElapsedSeconds < 60)
             {
-                tmp = DecByte.ToString() + " sec";
+                tmp = ElapsedSeconds.ToString() + " sec";
             }
-            else if (DecByte < 60 * 60)
+            else if (ElapsedSeconds < 60 * 60)
             {
-                tmp = (DecByte / 60).ToString() + " min";
+                tmp = (ElapsedSeconds / 60).ToString() + " min";
             }
             else
             {
-                tmp = (DecByte / (60 * 60)).ToString() + " hour";
+                tmp = (ElapsedSeconds / (60 * 60)).ToString() + " hour";
             }
 
             return tmp;
