@@ -209,8 +209,6 @@ namespace EvviFen
         }
         public void DecodeCommand(int inIndex)
         {
-            UInt64 extfunc = 0;
-
             DataType = RawData[inIndex] >> 5;
             DataCommand = RawData[inIndex] & 0x1F;
 
